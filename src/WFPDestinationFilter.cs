@@ -1,0 +1,88 @@
+using System;
+using System.Net;
+using System.Runtime.InteropServices;
+using NativeLanneDex;
+
+namespace LanneDex
+{
+    /// <summary>
+    /// Rule matching a destination address, netmask and port, with an unmanaged interface name
+    /// string.
+    /// </summary>
+    public class WFPDestinationFilter : WFPFilter
+    {
+        private IPAddress destinationIPAddress;
+        /// <summary>
+        /// The netmask is kept as an IPAddress, so a /24 is given as 255.255.255.0.
+        /// </summary>
+        private IPAddress destinationNetmaskIPAddress;
+        private Int32 destinationPort;
+        private Boolean applicationLayer;
+
+        public IPAddress DestinationIPAddress
+        {
+            set { this.destinationIPAddress = value; }
+            get { return this.destinationIPAddress; }
+        }
+
+        public IPAddress DestinationNetmaskIPAddress
+        {
+            set { this.destinationNetmaskIPAddress = value; }
+            get { return this.destinationNetmaskIPAddress; }
+        }
+
+        public Int32 DestinationPort
+        {
+            set { this.destinationPort = value; }
+            get { return this.destinationPort; }
+        }
+
+        public Boolean ApplicationLayer
+        {
+            set { this.applicationLayer = value; }
+            get { return this.applicationLayer; }
+        }
+
+        private IntPtr sourceInterfaceName;
+
+        protected IntPtr pSourceInterfaceName
+        {
+            set { this.sourceInterfaceName = value; }
+            get { return this.sourceInterfaceName; }
+        }
+
+        private unsafe void ReleaseResources()
+        {
+            // The interface name buffer is freed before the native filter, and the handle is left
+            // unchanged afterwards.
+            Marshal.FreeHGlobal(sourceInterfaceName);
+            if (_pCWFPFilter != null)
+            {
+                CWFPFilter.FilterCleanup(_pCWFPFilter);
+                CWFPFilter.delete(_pCWFPFilter);
+            }
+            _pCWFPFilter = null;
+        }
+
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected override void Dispose(bool bDisposing)
+        {
+            if (!bDisposing)
+            {
+                base.Dispose(false);
+            }
+            else
+            {
+                // The base class releases the same pointer again, but finds it null and skips it.
+                try
+                {
+                    ReleaseResources();
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+            }
+        }
+    }
+}

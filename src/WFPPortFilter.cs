@@ -1,0 +1,63 @@
+using System;
+using System.Runtime.InteropServices;
+using NativeLanneDex;
+
+namespace LanneDex
+{
+    /// <summary>
+    /// Matches a source port; the port is stored as Int32 but only 0 to 65535 make sense.
+    /// </summary>
+    public class WFPPortFilter : WFPFilter
+    {
+        private Int32 sourcePort;
+
+        public Int32 SourcePort
+        {
+            set { this.sourcePort = value; }
+            get { return this.sourcePort; }
+        }
+
+        private IntPtr sourceInterfaceName;
+
+        protected IntPtr pSourceInterfaceName
+        {
+            set { this.sourceInterfaceName = value; }
+            get { return this.sourceInterfaceName; }
+        }
+
+        private unsafe void ReleaseResources()
+        {
+            // Both this class and the base null the native pointer, so the base call finds nothing
+            // left to free.
+            Marshal.FreeHGlobal(sourceInterfaceName);
+            if (_pCWFPFilter != null)
+            {
+                CWFPFilter.FilterCleanup(_pCWFPFilter);
+                CWFPFilter.delete(_pCWFPFilter);
+            }
+            _pCWFPFilter = null;
+        }
+
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected override void Dispose(bool bDisposing)
+        {
+            if (!bDisposing)
+            {
+                base.Dispose(false);
+            }
+            else
+            {
+                // The finally block keeps the base release running if freeing the name buffer
+                // fails.
+                try
+                {
+                    ReleaseResources();
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+            }
+        }
+    }
+}
