@@ -1,5 +1,6 @@
 using System;
 using NativeLanneDex;
+using static NativeLanneDex.NativeMethods;
 
 namespace LanneDex
 {
@@ -57,6 +58,15 @@ namespace LanneDex
         {
             Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        internal virtual unsafe UInt32 CreateNativeFilter()
+        {
+            _pCWFPFilter = CWFPFilter.New(
+                filterInbound ? FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V4 : FWPM_LAYER_ALE_AUTH_CONNECT_V4,
+                action == FilterAction.Allow ? FWP_ACTION_PERMIT : FWP_ACTION_BLOCK,
+                weight);
+            return 0;
         }
 
         public FilterAction Action

@@ -16,8 +16,8 @@ namespace LanneDex
             // its session.
             if (_bEnginedInstalled)
             {
-                // RemoveFilter must not change _managedFilters here, or the foreach throws.
-                foreach (WFPFilter filter in _managedFilters)
+                // RemoveFilter stops tracking each filter, so the loop walks a copy.
+                foreach (WFPFilter filter in _managedFilters.ToArray())
                 {
                     RemoveFilter(filter);
                 }
