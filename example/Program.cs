@@ -1,11 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using LanneDex;
 
+String self = Environment.ProcessPath;
 List<WFPFilter> filters = new List<WFPFilter>
 {
     new WFPFilter(),
-    new WFPFilter { Action = FilterAction.Allow, FilterInbound = true }
+    new WFPDestinationFilter { Action = FilterAction.Allow, DestinationIPAddress = IPAddress.Parse("192.0.2.0"),
+        DestinationNetmaskIPAddress = IPAddress.Parse("255.255.255.0"), DestinationPort = 443 },
+    new WFPPortFilter { Action = FilterAction.Allow, SourcePort = 5353 },
+    new WFPApplicationFilter { Action = FilterAction.Allow, ApplicationPath = self },
+    new WFPApplicationAndPortFilter { Action = FilterAction.Allow, ApplicationPath = self, SourcePort = 8080 },
+    new WFPDHCPFilter { Action = FilterAction.Allow }
 };
 using (WFPManager manager = new WFPManager("LanneDex session", "LanneDex provider", "LanneDex sublayer"))
 {

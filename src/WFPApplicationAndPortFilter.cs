@@ -37,6 +37,14 @@ namespace LanneDex
             get { return this.appPath; }
         }
 
+        internal override unsafe UInt32 CreateNativeFilter()
+        {
+            base.CreateNativeFilter();
+            pApplicationPath = Marshal.StringToHGlobalUni(applicationPath);
+            CWFPFilter.AddCondition(_pCWFPFilter, NativeMethods.FWPM_CONDITION_IP_LOCAL_PORT, NativeMethods.FWP_UINT16, (IntPtr)(UInt16)sourcePort);
+            return CWFPFilter.AddAppIdCondition(_pCWFPFilter, (char*)pApplicationPath);
+        }
+
         private unsafe void ReleaseResources()
         {
             // Both buffers go to FreeHGlobal even when never set; a zero IntPtr is a no-op there.

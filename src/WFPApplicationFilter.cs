@@ -25,6 +25,13 @@ namespace LanneDex
             get { return this.appPath; }
         }
 
+        internal override unsafe UInt32 CreateNativeFilter()
+        {
+            base.CreateNativeFilter();
+            pApplicationPath = Marshal.StringToHGlobalUni(applicationPath);
+            return CWFPFilter.AddAppIdCondition(_pCWFPFilter, (char*)pApplicationPath);
+        }
+
         private unsafe void ReleaseResources()
         {
             // The path buffer is freed on every Dispose; the handle is not cleared, so a repeat

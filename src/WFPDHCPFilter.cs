@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using NativeLanneDex;
+using static NativeLanneDex.NativeMethods;
 
 namespace LanneDex
 {
@@ -16,6 +17,16 @@ namespace LanneDex
         {
             set { this.sourceInterfaceName = value; }
             get { return this.sourceInterfaceName; }
+        }
+
+        // DHCP client traffic: UDP from port 68 to port 67.
+        internal override unsafe UInt32 CreateNativeFilter()
+        {
+            base.CreateNativeFilter();
+            CWFPFilter.AddCondition(_pCWFPFilter, FWPM_CONDITION_IP_PROTOCOL, FWP_UINT8, (IntPtr)17);
+            CWFPFilter.AddCondition(_pCWFPFilter, FWPM_CONDITION_IP_LOCAL_PORT, FWP_UINT16, (IntPtr)68);
+            CWFPFilter.AddCondition(_pCWFPFilter, FWPM_CONDITION_IP_REMOTE_PORT, FWP_UINT16, (IntPtr)67);
+            return 0;
         }
 
         private unsafe void ReleaseResources()

@@ -1,7 +1,9 @@
 using System;
+using System.Buffers.Binary;
 using System.Net;
 using System.Runtime.InteropServices;
 using NativeLanneDex;
+using static NativeLanneDex.NativeMethods;
 
 namespace LanneDex
 {
@@ -49,6 +51,23 @@ namespace LanneDex
         {
             set { this.sourceInterfaceName = value; }
             get { return this.sourceInterfaceName; }
+        }
+
+        internal override unsafe UInt32 CreateNativeFilter()
+        {
+            base.CreateNativeFilter();
+            if (!applicationLayer)
+            {
+                _pCWFPFilter->filter.layerKey = FilterInbound ? FWPM_LAYER_INBOUND_TRANSPORT_V4 : FWPM_LAYER_OUTBOUND_TRANSPORT_V4;
+            }
+            CWFPFilter.AddAddressAndMaskCondition(_pCWFPFilter, FWPM_CONDITION_IP_REMOTE_ADDRESS,
+                BinaryPrimitives.ReadUInt32BigEndian(destinationIPAddress.GetAddressBytes()),
+                BinaryPrimitives.ReadUInt32BigEndian(destinationNetmaskIPAddress.GetAddressBytes()));
+            if (destinationPort != 0)
+            {
+                CWFPFilter.AddCondition(_pCWFPFilter, FWPM_CONDITION_IP_REMOTE_PORT, FWP_UINT16, (IntPtr)(UInt16)destinationPort);
+            }
+            return 0;
         }
 
         private unsafe void ReleaseResources()

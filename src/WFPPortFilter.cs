@@ -25,6 +25,13 @@ namespace LanneDex
             get { return this.sourceInterfaceName; }
         }
 
+        internal override unsafe UInt32 CreateNativeFilter()
+        {
+            base.CreateNativeFilter();
+            CWFPFilter.AddCondition(_pCWFPFilter, NativeMethods.FWPM_CONDITION_IP_LOCAL_PORT, NativeMethods.FWP_UINT16, (IntPtr)(UInt16)sourcePort);
+            return 0;
+        }
+
         private unsafe void ReleaseResources()
         {
             // Both this class and the base null the native pointer, so the base call finds nothing

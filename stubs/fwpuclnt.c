@@ -2,7 +2,9 @@
    refuses what the engine refuses for LanneDex's calls, prints each change, filters nothing. */
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 typedef uint16_t WCHAR; /* 16 bits, as on Windows */
 typedef uint32_t UINT32;
@@ -153,4 +155,27 @@ UINT32 FwpmFilterAdd0(HANDLE engine, const FWPM_FILTER0 *filter, void *sd, uint6
 UINT32 FwpmFilterDeleteById0(HANDLE engine, uint64_t id)
 {
     return delete(engine, FILTER, id, 0x80320003, 0);
+}
+
+/* The app id of a file that exists: its path in lower case, UTF-16 with its terminating zero. */
+UINT32 FwpmGetAppIdFromFileName0(const WCHAR *fileName, FWP_BYTE_BLOB **appId)
+{
+    char path[4096] = { 0 };
+    size_t length = 0, size;
+    for (; fileName[length] && length < sizeof path - 1; length++)
+        path[length] = fileName[length] < 0x80 ? fileName[length] : '?'; /* this stand-in finds ASCII paths */
+    if (access(path, F_OK))
+        return 2; /* ERROR_FILE_NOT_FOUND */
+    size = (length + 1) * sizeof(WCHAR);
+    *appId = malloc(sizeof(FWP_BYTE_BLOB) + size);
+    **appId = (FWP_BYTE_BLOB){ size, (uint8_t *)(*appId + 1) };
+    for (size_t i = 0; i <= length; i++)
+        ((WCHAR *)(*appId)->data)[i] = fileName[i] >= 'A' && fileName[i] <= 'Z' ? fileName[i] + 32 : fileName[i];
+    return 0;
+}
+
+void FwpmFreeMemory0(void **p)
+{
+    free(*p);
+    *p = NULL;
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using LanneDex;
 using NativeLanneDex;
 using Xunit;
@@ -13,6 +14,23 @@ public unsafe class WFPManagerTests
         WFPManager manager = new WFPManager("Session", "Provider", "SubLayer");
         Assert.Equal(0, manager.InstallEngine());
         return manager;
+    }
+
+    // Adds the rule in a new session and checks what reached the engine.
+    private static void AssertAdded(WFPFilter filter, params Object[] expected)
+    {
+        using WFPManager manager = Install();
+        Assert.Equal(0, manager.AddFilter(filter));
+        FWPM_FILTER0* f = &filter.WFPFilterWrapperPointer->filter;
+        Assert.NotEqual(0UL, f->filterId);
+        List<Object> engine = new List<Object> { f->layerKey, f->action.type, f->weight.type, (Int32)f->weight.value };
+        for (int i = 0; i < f->numFilterConditions; i++)
+        {
+            FWP_VALUE0 v = f->filterCondition[i].conditionValue;
+            engine.AddRange(new Object[] { f->filterCondition[i].fieldKey, v.type == FWP_BYTE_BLOB_TYPE ? new String((char*)((FWP_BYTE_BLOB*)v.value)->data)
+                : v.type == FWP_V4_ADDR_MASK ? *(FWP_V4_ADDR_AND_MASK*)v.value : (Int32)v.value });
+        }
+        Assert.Equal(expected, engine);
     }
 
     [Fact]
@@ -37,9 +55,47 @@ public unsafe class WFPManagerTests
     }
 
     [Fact]
-    public void AddFilterBeforeInstallEngineIsRefused()
+    public void RefusedRulesAreReportedAndNotTracked()
     {
+        WFPApplicationFilter missing = new WFPApplicationFilter { ApplicationPath = "/no/such/LanneDex.exe" };
         using WFPManager manager = new WFPManager("Session", "Provider", "SubLayer");
-        Assert.Equal(6, manager.AddFilter(new WFPFilter())); // ERROR_INVALID_HANDLE
+        Assert.Equal(6, manager.AddFilter(new WFPFilter())); // ERROR_INVALID_HANDLE before InstallEngine
+        Assert.Equal(0, manager.InstallEngine());
+        Assert.Equal(2, manager.AddFilter(missing)); // ERROR_FILE_NOT_FOUND
+        missing.Dispose(); // a tracked filter would now fail the manager's Dispose
+    }
+
+    [Fact]
+    public void DestinationRuleMatchesAddressMaskAndPortAtTransportLayer()
+    {
+        AssertAdded(new WFPDestinationFilter { Action = FilterAction.Allow, DestinationPort = 443,
+            DestinationIPAddress = IPAddress.Parse("10.1.2.0"), DestinationNetmaskIPAddress = IPAddress.Parse("255.255.255.0") },
+            FWPM_LAYER_OUTBOUND_TRANSPORT_V4, FWP_ACTION_PERMIT, FWP_UINT8, 8, FWPM_CONDITION_IP_REMOTE_ADDRESS,
+            new FWP_V4_ADDR_AND_MASK { addr = 0x0A010200, mask = 0xFFFFFF00 }, FWPM_CONDITION_IP_REMOTE_PORT, 443);
+    }
+
+    [Fact]
+    public void PortRuleMatchesLocalPort()
+    {
+        AssertAdded(new WFPPortFilter { FilterInbound = true, Weight = 3, SourcePort = 8080 },
+            FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V4, FWP_ACTION_BLOCK, FWP_UINT8, 3, FWPM_CONDITION_IP_LOCAL_PORT, 8080);
+    }
+
+    [Fact]
+    public void ApplicationRulesMatchTheAppIdAndALocalPort()
+    {
+        String path = Environment.ProcessPath;
+        List<Object> expected = new List<Object> { FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_BLOCK, FWP_UINT8, 8, FWPM_CONDITION_ALE_APP_ID, path.ToLowerInvariant() };
+        using WFPApplicationFilter application = new WFPApplicationFilter { ApplicationPath = path };
+        AssertAdded(application, expected.ToArray());
+        expected.InsertRange(4, new Object[] { FWPM_CONDITION_IP_LOCAL_PORT, 53 });
+        AssertAdded(new WFPApplicationAndPortFilter { ApplicationPath = path, SourcePort = 53 }, expected.ToArray());
+    }
+
+    [Fact]
+    public void DHCPRuleMatchesUdpFromClientToServerPort()
+    {
+        AssertAdded(new WFPDHCPFilter(), FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_BLOCK, FWP_UINT8, 8, FWPM_CONDITION_IP_PROTOCOL, 17,
+            FWPM_CONDITION_IP_LOCAL_PORT, 68, FWPM_CONDITION_IP_REMOTE_PORT, 67);
     }
 }
