@@ -50,6 +50,7 @@ namespace LanneDex
             // Both buffers go to FreeHGlobal even when never set; a zero IntPtr is a no-op there.
             Marshal.FreeHGlobal(sourceInterfaceName);
             Marshal.FreeHGlobal(appPath);
+            appPath = IntPtr.Zero;
             if (_pCWFPFilter != null)
             {
                 // Native cleanup runs before delete so the filter is torn down while the object

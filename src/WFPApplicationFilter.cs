@@ -34,9 +34,9 @@ namespace LanneDex
 
         private unsafe void ReleaseResources()
         {
-            // The path buffer is freed on every Dispose; the handle is not cleared, so a repeat
-            // Dispose frees it again.
+            // The path buffer is freed and its handle cleared, so a repeat Dispose frees nothing.
             Marshal.FreeHGlobal(appPath);
+            appPath = IntPtr.Zero;
             if (_pCWFPFilter != null)
             {
                 CWFPFilter.FilterCleanup(_pCWFPFilter);

@@ -30,7 +30,8 @@ namespace LanneDex
                 CWFPManager.ComCleanup(_pCWFPManager);
                 CWFPManager.delete(_pCWFPManager);
             }
-            // The pointer is not cleared, so the flag alone records that this object is disposed.
+            // Clearing the pointer makes a second Dispose skip the native cleanup.
+            _pCWFPManager = null;
             IsDisposed = true;
         }
 
@@ -54,26 +55,30 @@ namespace LanneDex
         private List<WFPFilter> _managedFilters;
 
         /// <summary>
-        /// Filters are added one by one; the return value is always 0 whatever happens.
+        /// Filters are added one by one, all of them; the return value is the first failure, or 0.
         /// </summary>
         public int AddFilters(List<WFPFilter> filters)
         {
+            int result = 0;
             foreach (WFPFilter filter in filters)
             {
-                AddFilter(filter);
+                int filterResult = AddFilter(filter);
+                result = result != 0 ? result : filterResult;
             }
 
-            return 0;
+            return result;
         }
 
         public int RemoveFilters(List<WFPFilter> filters)
         {
+            int result = 0;
             foreach (WFPFilter filter in filters)
             {
-                RemoveFilter(filter);
+                int filterResult = RemoveFilter(filter);
+                result = result != 0 ? result : filterResult;
             }
 
-            return 0;
+            return result;
         }
 
         public unsafe String szSessionName

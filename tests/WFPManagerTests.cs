@@ -34,7 +34,7 @@ public unsafe class WFPManagerTests
     }
 
     [Fact]
-    public void SessionAddsAndRemovesDenyAllRulesAndDisposeRemovesTheTrackedOnesAndUninstalls()
+    public void SessionAddsAndRemovesDenyAllRulesAndDisposeRemovesTheTrackedOnesAndUninstallsOnce()
     {
         using WFPFilter tracked = new WFPFilter();
         WFPFilter removed = new WFPFilter();
@@ -47,6 +47,7 @@ public unsafe class WFPManagerTests
         removed.Dispose(); // Dispose would fail on it if it were still tracked
         Guid provider = manager.ProviderGuid;
         manager.Dispose();
+        manager.Dispose();
         Assert.Equal(0UL, tracked.WFPFilterWrapperPointer->filter.filterId);
         FWPM_SESSION0 session;
         IntPtr engine;
@@ -55,14 +56,20 @@ public unsafe class WFPManagerTests
     }
 
     [Fact]
-    public void RefusedRulesAreReportedAndNotTracked()
+    public void RefusedRulesAreReportedAndNotTrackedAndTheRestAdded()
     {
+        WFPFilter added = new WFPFilter();
         WFPApplicationFilter missing = new WFPApplicationFilter { ApplicationPath = "/no/such/LanneDex.exe" };
+        List<WFPFilter> filters = new List<WFPFilter> { new WFPFilter { Weight = 16 }, added };
         using WFPManager manager = new WFPManager("Session", "Provider", "SubLayer");
         Assert.Equal(6, manager.AddFilter(new WFPFilter())); // ERROR_INVALID_HANDLE before InstallEngine
         Assert.Equal(0, manager.InstallEngine());
         Assert.Equal(2, manager.AddFilter(missing)); // ERROR_FILE_NOT_FOUND
         missing.Dispose(); // a tracked filter would now fail the manager's Dispose
+        Assert.Equal(unchecked((int)0x80320025), manager.AddFilters(filters)); // FWP_E_INVALID_WEIGHT
+        Assert.NotEqual(0UL, added.WFPFilterWrapperPointer->filter.filterId);
+        Assert.Equal(unchecked((int)0x80320003), manager.RemoveFilters(filters)); // FWP_E_FILTER_NOT_FOUND
+        Assert.Equal(0UL, added.WFPFilterWrapperPointer->filter.filterId);
     }
 
     [Fact]
@@ -82,12 +89,14 @@ public unsafe class WFPManagerTests
     }
 
     [Fact]
-    public void ApplicationRulesMatchTheAppIdAndALocalPort()
+    public void ApplicationRulesMatchTheAppIdAndALocalPortAndDisposeTwice()
     {
         String path = Environment.ProcessPath;
         List<Object> expected = new List<Object> { FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_BLOCK, FWP_UINT8, 8, FWPM_CONDITION_ALE_APP_ID, path.ToLowerInvariant() };
-        using WFPApplicationFilter application = new WFPApplicationFilter { ApplicationPath = path };
+        WFPApplicationFilter application = new WFPApplicationFilter { ApplicationPath = path };
         AssertAdded(application, expected.ToArray());
+        application.Dispose();
+        application.Dispose();
         expected.InsertRange(4, new Object[] { FWPM_CONDITION_IP_LOCAL_PORT, 53 });
         AssertAdded(new WFPApplicationAndPortFilter { ApplicationPath = path, SourcePort = 53 }, expected.ToArray());
     }
