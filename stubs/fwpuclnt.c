@@ -1,4 +1,4 @@
-/* Stand-in for Windows' fwpuclnt.dll (Windows Filtering Platform): holds its objects in memory,
+/* Stand-in for Windows' fwpuclnt.dll: holds its objects in memory,
    refuses what the engine refuses for LanneDex's calls, prints each change, filters nothing. */
 #include <stdint.h>
 #include <stdio.h>
@@ -6,7 +6,7 @@
 #include <string.h>
 #include <unistd.h>
 
-typedef uint16_t WCHAR; /* 16 bits, as on Windows */
+typedef uint16_t WCHAR;
 typedef uint32_t UINT32;
 typedef void *HANDLE;
 typedef struct { UINT32 data1; uint16_t data2, data3; uint8_t data4[8]; } GUID;
@@ -132,8 +132,8 @@ UINT32 FwpmSubLayerDeleteByKey0(HANDLE engine, const GUID *key)
 UINT32 FwpmFilterAdd0(HANDLE engine, const FWPM_FILTER0 *filter, void *sd, uint64_t *id)
 {
     if (filter->weight.type == 1 && filter->weight.uint8 > 15)
-        return 0x80320025; /* FWP_E_INVALID_WEIGHT: an FWP_UINT8 weight is a range index */
-    UINT32 result = add(engine, FILTER, NULL /* no key: the engine makes one */, filter->providerKey, &filter->subLayerKey, id);
+        return 0x80320025; /* FWP_E_INVALID_WEIGHT */
+    UINT32 result = add(engine, FILTER, NULL, filter->providerKey, &filter->subLayerKey, id);
     if (result)
         return result;
     printf(" layer %08x, action 0x%x, weight %u", filter->layerKey.data1, filter->action.type, filter->weight.uint8);
@@ -163,7 +163,7 @@ UINT32 FwpmGetAppIdFromFileName0(const WCHAR *fileName, FWP_BYTE_BLOB **appId)
     char path[4096] = { 0 };
     size_t length = 0, size;
     for (; fileName[length] && length < sizeof path - 1; length++)
-        path[length] = fileName[length] < 0x80 ? fileName[length] : '?'; /* this stand-in finds ASCII paths */
+        path[length] = fileName[length] < 0x80 ? fileName[length] : '?'; /* finds ASCII paths only */
     if (access(path, F_OK))
         return 2; /* ERROR_FILE_NOT_FOUND */
     size = (length + 1) * sizeof(WCHAR);

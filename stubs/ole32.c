@@ -8,6 +8,5 @@ int CoInitializeEx(void *reserved, unsigned int coInit)
 
 void CoUninitialize(void)
 {
-    if (initialisations > 0)
-        initialisations--;
+    initialisations--;
 }

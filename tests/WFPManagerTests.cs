@@ -6,7 +6,7 @@ using NativeLanneDex;
 using Xunit;
 using static NativeLanneDex.NativeMethods;
 
-// The WFP stand-in's tables are shared by the process, so every test stays in this one class.
+// The WFP stand-in's tables are shared, so the tests stay in one class.
 public unsafe class WFPManagerTests
 {
     private static WFPManager Install()
@@ -16,7 +16,7 @@ public unsafe class WFPManagerTests
         return manager;
     }
 
-    // Adds the rule in a new session and checks what reached the engine.
+    // Adds the rule, then checks what reached the engine.
     private static void AssertAdded(WFPFilter filter, params Object[] expected)
     {
         using WFPManager manager = Install();
@@ -62,10 +62,10 @@ public unsafe class WFPManagerTests
         WFPApplicationFilter missing = new WFPApplicationFilter { ApplicationPath = "/no/such/LanneDex.exe" };
         List<WFPFilter> filters = new List<WFPFilter> { new WFPFilter { Weight = 16 }, added };
         using WFPManager manager = new WFPManager("Session", "Provider", "SubLayer");
-        Assert.Equal(6, manager.AddFilter(new WFPFilter())); // ERROR_INVALID_HANDLE before InstallEngine
+        Assert.Equal(6, manager.AddFilter(new WFPFilter())); // ERROR_INVALID_HANDLE
         Assert.Equal(0, manager.InstallEngine());
         Assert.Equal(2, manager.AddFilter(missing)); // ERROR_FILE_NOT_FOUND
-        missing.Dispose(); // a tracked filter would now fail the manager's Dispose
+        missing.Dispose(); // were it tracked, the manager's Dispose would fail
         Assert.Equal(unchecked((int)0x80320025), manager.AddFilters(filters)); // FWP_E_INVALID_WEIGHT
         Assert.NotEqual(0UL, added.WFPFilterWrapperPointer->filter.filterId);
         Assert.Equal(unchecked((int)0x80320003), manager.RemoveFilters(filters)); // FWP_E_FILTER_NOT_FOUND

@@ -4,7 +4,7 @@ using static NativeLanneDex.NativeMethods;
 
 namespace NativeLanneDex
 {
-    // Native half of WFPFilter: the FWPM_FILTER0 for the engine, its conditions and what they hold.
+    // Native half of WFPFilter: the FWPM_FILTER0, its conditions and what they hold.
     public unsafe struct CWFPFilter
     {
         public FWPM_FILTER0 filter;

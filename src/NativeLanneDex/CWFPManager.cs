@@ -29,8 +29,7 @@ namespace NativeLanneDex
         {
             FWPM_SESSION0 session = new FWPM_SESSION0 { sessionKey = p->sessionKey, displayData = { name = p->szSessionName } };
             FWPM_PROVIDER0 provider = new FWPM_PROVIDER0 { providerKey = p->providerKey, displayData = { name = p->szProviderName } };
-            FWPM_SUBLAYER0 subLayer = new FWPM_SUBLAYER0 { subLayerKey = p->subLayerKey, displayData = { name = p->szSubLayerName } };
-            subLayer.providerKey = &p->providerKey;
+            FWPM_SUBLAYER0 subLayer = new FWPM_SUBLAYER0 { subLayerKey = p->subLayerKey, providerKey = &p->providerKey, displayData = { name = p->szSubLayerName } };
             UInt32 result = FwpmEngineOpen0(null, RPC_C_AUTHN_WINNT, IntPtr.Zero, &session, &p->engineHandle);
             result = result != 0 ? result : FwpmProviderAdd0(p->engineHandle, &provider, IntPtr.Zero);
             return result != 0 ? result : FwpmSubLayerAdd0(p->engineHandle, &subLayer, IntPtr.Zero);

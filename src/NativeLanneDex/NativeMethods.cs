@@ -14,7 +14,7 @@ namespace NativeLanneDex
         public Byte* data;
     }
 
-    // Also FWP_CONDITION_VALUE0; the union is a number or a pointer.
+    // Also FWP_CONDITION_VALUE0.
     public struct FWP_VALUE0
     {
         public UInt32 type;
