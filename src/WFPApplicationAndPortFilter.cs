@@ -49,6 +49,7 @@ namespace LanneDex
         {
             // Both buffers go to FreeHGlobal even when never set; a zero IntPtr is a no-op there.
             Marshal.FreeHGlobal(sourceInterfaceName);
+            sourceInterfaceName = IntPtr.Zero;
             Marshal.FreeHGlobal(appPath);
             appPath = IntPtr.Zero;
             if (_pCWFPFilter != null)

@@ -33,6 +33,7 @@ namespace LanneDex
         {
             // Freeing a zero handle is allowed, so a never-set interface name is fine here.
             Marshal.FreeHGlobal(sourceInterfaceName);
+            sourceInterfaceName = IntPtr.Zero;
             if (_pCWFPFilter != null)
             {
                 CWFPFilter.FilterCleanup(_pCWFPFilter);

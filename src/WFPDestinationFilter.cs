@@ -72,9 +72,9 @@ namespace LanneDex
 
         private unsafe void ReleaseResources()
         {
-            // The interface name buffer is freed before the native filter, and the handle is left
-            // unchanged afterwards.
+            // The interface name buffer is freed and its handle cleared before the native filter.
             Marshal.FreeHGlobal(sourceInterfaceName);
+            sourceInterfaceName = IntPtr.Zero;
             if (_pCWFPFilter != null)
             {
                 CWFPFilter.FilterCleanup(_pCWFPFilter);

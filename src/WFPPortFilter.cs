@@ -37,6 +37,7 @@ namespace LanneDex
             // Both this class and the base null the native pointer, so the base call finds nothing
             // left to free.
             Marshal.FreeHGlobal(sourceInterfaceName);
+            sourceInterfaceName = IntPtr.Zero;
             if (_pCWFPFilter != null)
             {
                 CWFPFilter.FilterCleanup(_pCWFPFilter);

@@ -104,7 +104,14 @@ public unsafe class WFPManagerTests
     [Fact]
     public void DHCPRuleMatchesUdpFromClientToServerPort()
     {
-        AssertAdded(new WFPDHCPFilter(), FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_BLOCK, FWP_UINT8, 8, FWPM_CONDITION_IP_PROTOCOL, 17,
+        using WFPDHCPFilter dhcp = new NamedDHCPFilter();
+        AssertAdded(dhcp, FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_BLOCK, FWP_UINT8, 8, FWPM_CONDITION_IP_PROTOCOL, 17,
             FWPM_CONDITION_IP_LOCAL_PORT, 68, FWPM_CONDITION_IP_REMOTE_PORT, 67);
+        dhcp.Dispose();
+    }
+
+    private class NamedDHCPFilter : WFPDHCPFilter
+    {
+        public NamedDHCPFilter() => pSourceInterfaceName = System.Runtime.InteropServices.Marshal.StringToHGlobalUni("eth0");
     }
 }
